@@ -1,0 +1,410 @@
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Storage;
+using Newtonsoft.Json;
+using AlvoDor.Models;
+using SongeetUtils;
+using SongeetUtils.Models;
+using System.Dynamic;
+using System.Linq;
+
+namespace AlvoDor.Controllers.user
+{
+    [Route("user/[controller]")]
+    [ApiController]
+    public class MatchController : ControllerBase
+    {
+        private readonly DBContext dbContext;
+
+        public MatchController(DBContext context)
+        {
+            dbContext = context;
+        }
+
+        [Route("[action]")]
+        [HttpPost]
+        public ExpandoObject SaveMatch(RequestModel r1, [FromHeader] string AppKey)
+        {
+            dynamic t1 = new ExpandoObject();
+            var tx = dbContext.Database.BeginTransaction();
+            bool isCommit = false;
+            try
+            {
+                if (!AppData.CheckAppKey(dbContext, AppKey, 2))
+                {
+                    t1.Message = ConstantData.invalidAppKey;
+                    return t1;
+                }
+                var request_ = CryptoJs.Decrypt(r1.request, CryptoJs.key, CryptoJs.iv);
+                var request = JsonConvert.DeserializeObject<SaveMatchModel>(request_);
+
+                var game = dbContext.Game.Join(dbContext.Player,
+                    g1 => g1.PlayerId,
+                    p1 => p1.PlayerId,
+                    (g1, p1) => new { g1, p1 }).Where(gp => gp.g1.GameId == request.GameId).Select(gp => new
+                    {
+                        gp.g1.BonusUsed,
+                        gp.g1.EntryAmount,
+                        gp.g1.WaitingTime,
+                        gp.p1.NoOfPlayers,
+                        gp.g1.NoOfQuestions
+                    }).First();
+
+                decimal rechargeAmount = game.EntryAmount;
+
+                var uf1 = dbContext.User.First(x => x.UserId == request.MatchUser.UserId);
+                if (uf1.BonusAmount > 0 && game.BonusUsed > 0)
+                {
+                    rechargeAmount -= uf1.BonusAmount > game.BonusUsed ? game.BonusUsed : uf1.BonusAmount;
+                }
+                if (rechargeAmount > 0 && request.IsMainWallet)
+                {
+                    rechargeAmount -= rechargeAmount > uf1.MainAmount ? uf1.MainAmount : rechargeAmount;
+                }
+                if (rechargeAmount > 0 && request.IsWinningWallet)
+                {
+                    rechargeAmount -= rechargeAmount > uf1.WinningAmount ? uf1.WinningAmount : rechargeAmount;
+                }
+
+                if (rechargeAmount != 0)
+                {
+                    t1.Message = "Insufficient balance !!";
+                    return t1;
+                }
+
+                var expiredMatches = dbContext.Match.Where(x => x.CreatedDateTime.AddSeconds(ConstantData.MatchSearchingMaxTime) < DateTime.Now
+                                && x.MatchStatus == 1 && x.GameId == request.GameId);
+
+                foreach (var m2 in expiredMatches)
+                {
+                    m2.MatchStatus = 5;
+                    dbContext.SaveChanges();
+                }
+
+
+                Match match_ = null;
+
+                var ma = dbContext.Match.Where(x => x.MatchStatus == 1 && x.GameId == request.GameId).ToList();
+
+                if (ma.Any())
+                {
+                    match_ = ma.First();
+                }
+
+                foreach (var m1 in ma)
+                {
+                    if (!dbContext.MatchUser.Any(x => x.MatchId == m1.MatchId && x.UserId == request.MatchUser.UserId))
+                    {
+                        match_ = m1;
+                        break;
+                    }
+                }
+
+                if (match_ == null)
+                {
+                    match_ = new Match
+                    {
+                        MatchId = Guid.NewGuid(),
+                        GameId = request.GameId,
+                        CreatedDateTime = DateTime.Now,
+                        WaitingTime = game.WaitingTime,
+                        StartDateTime = DateTime.Now.AddMilliseconds(game.WaitingTime.TotalMilliseconds),
+                        MatchStatus = 1
+                    };
+                    dbContext.Match.Add(match_);
+                    dbContext.SaveChanges();
+                }
+                request.MatchUser.MatchId = match_.MatchId;
+                request.MatchUser.EntryDateTime = DateTime.Now;
+
+                dbContext.MatchUser.Add(request.MatchUser);
+                dbContext.SaveChanges();
+
+                var matchUsers = dbContext.MatchUser.Where(x => x.MatchId == match_.MatchId);
+
+                if (matchUsers.Count() == game.NoOfPlayers)
+                {
+                    match_.MatchStatus = 2;
+                    match_.StartDateTime = DateTime.Now.AddMilliseconds(game.WaitingTime.TotalMilliseconds);
+
+                    dbContext.SaveChanges();
+
+                    var s1 = dbContext.Question.Join(dbContext.Song,
+                        p1 => p1.SongId,
+                        s1 => s1.SongId,
+                        (p1, s1) => new { p1, s1 }).Where(qs => qs.s1.CategoryId == request.CategoryId).Select(qs => qs.p1);
+
+                    List<int> questionList;
+                    if (s1.Count() > game.NoOfQuestions)
+                    {
+                        var x1 = dbContext.Question.Join(dbContext.Song,
+                                    p1 => p1.SongId,
+                                    s1 => s1.SongId,
+                                    (p1, s1) => new { p1, s1 }).Where(qs => qs.s1.CategoryId == request.CategoryId).Select(qs => qs.p1)
+                                    .OrderBy(x => Guid.NewGuid()).Take(game.NoOfQuestions);
+
+                        questionList = x1.Select(x => x.QuestionId).ToList();
+                    }
+                    else
+                    {
+                        var x1 = dbContext.Question.Join(dbContext.Song,
+                                    p1 => p1.SongId,
+                                    s1 => s1.SongId,
+                                    (p1, s1) => new { p1, s1 }).Where(qs => qs.s1.CategoryId == request.CategoryId).Select(qs => qs.p1)
+                                    .OrderBy(x => Guid.NewGuid());
+
+                        questionList = x1.Select(x => x.QuestionId).ToList();
+
+                    }
+
+                    List<MatchQuestion> matchQuestions = new List<MatchQuestion>();
+                    questionList.ForEach(q1 =>
+                    {
+                        matchQuestions.Add(new MatchQuestion()
+                        {
+                            MatchId = match_.MatchId,
+                            MatchQuestionId = Guid.NewGuid(),
+                            QuestionId = q1
+                        });
+                    });
+
+                    dbContext.MatchQuestion.AddRange(matchQuestions);
+                    dbContext.SaveChanges();
+
+                    var w1 = dbContext.MatchUser.Join(dbContext.User,
+                    u1 => u1.UserId,
+                    u2 => u2.UserId,
+                    (u1, u2) => new { u1, u2 }).Where(mu => mu.u1.MatchId == match_.MatchId).Select(mu => new
+                    {
+                        mu.u2.BonusAmount,
+                        mu.u2.MainAmount,
+                        mu.u2.WinningAmount,
+                        mu.u1.MatchUserId,
+                        mu.u1.UserId
+                    }).ToList();
+
+                    List<Wallet> wallets = new List<Wallet>();
+
+                    w1.ForEach(u1 =>
+                    {
+                        var entryAmount = game.EntryAmount;
+                        decimal rechargeAmount = 0;
+
+                        if (u1.BonusAmount > 0 && game.BonusUsed > 0)
+                        {
+                            rechargeAmount = u1.BonusAmount > game.BonusUsed ? game.BonusUsed : u1.BonusAmount;
+                            wallets.Add(new Wallet()
+                            {
+                                WalletId = Guid.NewGuid(),
+                                UserId = u1.UserId,
+                                WalletType = 2,
+                                PaymentType = 5,
+                                Amount = rechargeAmount,
+                                Remarks = "Game Play",
+                                CreatedDate = DateTime.Now,
+                                MatchUserId = u1.MatchUserId,
+                                Status = 3
+                            });
+                            entryAmount -= rechargeAmount;
+                        }
+
+                        if (entryAmount > 0 && request.IsMainWallet)
+                        {
+                            rechargeAmount = entryAmount > u1.MainAmount ? u1.MainAmount : entryAmount;
+                            wallets.Add(new Wallet()
+                            {
+                                WalletId = Guid.NewGuid(),
+                                UserId = u1.UserId,
+                                WalletType = 1,
+                                PaymentType = 5,
+                                Amount = rechargeAmount,
+                                Remarks = "Game Play",
+                                CreatedDate = DateTime.Now,
+                                MatchUserId = u1.MatchUserId,
+                                Status = 3
+                            });
+                            entryAmount -= rechargeAmount;
+                        }
+
+                        if (entryAmount > 0 && request.IsWinningWallet)
+                        {
+                            rechargeAmount = entryAmount > u1.WinningAmount ? u1.WinningAmount : entryAmount;
+                            wallets.Add(new Wallet()
+                            {
+                                WalletId = Guid.NewGuid(),
+                                UserId = u1.UserId,
+                                WalletType = 3,
+                                PaymentType = 5,
+                                Amount = rechargeAmount,
+                                Remarks = "Game Play",
+                                CreatedDate = DateTime.Now,
+                                MatchUserId = u1.MatchUserId,
+                                Status = 3
+                            });
+                            entryAmount -= rechargeAmount;
+                        }
+
+                    });
+
+                    dbContext.Wallet.AddRange(wallets);
+                    dbContext.SaveChanges();
+                }
+
+                tx.Commit();
+                isCommit = true;
+
+                var joinedUsers = dbContext.MatchUser.Join(dbContext.User,
+                u1 => u1.UserId,
+                u2 => u2.UserId,
+                (u1, u2) => new { u1, u2 }).Where(u1 => u1.u1.MatchId == match_.MatchId && u1.u1.MatchUserId != request.MatchUser.MatchUserId && u1.u2.UserId != request.MatchUser.UserId).Select(u1 => new
+                {
+                    u1.u2.UserName,
+                    u1.u2.UserPhoto
+                }).ToList();
+
+                t1.JoinedUserList = joinedUsers;
+                t1.MatchId = match_.MatchId;
+                t1.StartDateTime = match_.StartDateTime;
+                t1.MatchSearchingMaxTime = ConstantData.MatchSearchingMaxTime;
+                t1.MatchUserId = request.MatchUser.MatchUserId;
+                t1.MatchStatus = match_.MatchStatus;
+                t1.Message = ConstantData.SuccessMessage;
+            }
+            catch (Exception ex)
+            {
+                if (ex.Message.Contains("FK"))
+                {
+                    t1.Message = "This record is already exist.";
+                }
+                else
+                {
+                    t1.Message = ex.Message;
+                }
+            }
+            finally
+            {
+                if (!isCommit)
+                {
+                    tx.Rollback();
+                }
+            }
+            return t1;
+        }
+
+        [Route("[action]")]
+        [HttpPost]
+        public ExpandoObject StartMatch(RequestModel r1, [FromHeader] string AppKey)
+        {
+            dynamic t1 = new ExpandoObject();
+            IDbContextTransaction? tx = null;
+            bool? isCommit = null;
+            try
+            {
+                if (!AppData.CheckAppKey(dbContext, AppKey, 2))
+                {
+                    t1.Message = ConstantData.invalidAppKey;
+                    return t1;
+                }
+                var request = CryptoJs.Decrypt(r1.request, CryptoJs.key, CryptoJs.iv);
+                var matchId = AppData.CheckGuid(request);
+                var m1 = dbContext.Match.First(x => x.MatchId == matchId);
+                if (m1.MatchStatus != 2)
+                {
+                    t1.Message = "Invalid Details !!";
+                    return t1;
+                }
+                tx = dbContext.Database.BeginTransaction();
+                isCommit = false;
+
+                var w1 = dbContext.MatchUser.Join(dbContext.Wallet,
+                m1 => m1.MatchUserId,
+                m2 => m2.MatchUserId,
+                (m1, m2) => new { m1, m2 }).Where(m1 => m1.m1.MatchId == matchId && m1.m2.Status == 3).Select(m1 => m1.m2);
+
+                foreach (var w2 in w1)
+                {
+                    w2.Status = 1;
+                    w2.UpdatedDate = DateTime.Now;
+                    dbContext.SaveChanges();
+
+                    var wu1 = dbContext.User.First(x => x.UserId == w2.UserId);
+
+                    if (w2.WalletType == 1)
+                    {
+                        wu1.MainAmount -= w2.Amount;
+                    }
+                    else if (w2.WalletType == 2)
+                    {
+                        wu1.BonusAmount -= w2.Amount;
+                    }
+                    else if (w2.WalletType == 3)
+                    {
+                        wu1.WinningAmount -= w2.Amount;
+                    }
+
+                    dbContext.SaveChanges();
+                }
+
+                tx.Commit();
+                isCommit = true;
+                t1.Message = ConstantData.SuccessMessage;
+            }
+            catch (Exception ex)
+            {
+                if (ex.Message.Contains("FK"))
+                {
+                    t1.Message = "This record is already exist.";
+                }
+                else
+                {
+                    t1.Message = ex.Message;
+                }
+            }
+            finally
+            {
+                if (isCommit == false && tx != null)
+                {
+                    tx.Rollback();
+                }
+            }
+            return t1;
+        }
+
+        [Route("[action]")]
+        [HttpPost]
+        public ExpandoObject LeaveMatch(RequestModel r1, [FromHeader] string AppKey)
+        {
+            dynamic t1 = new ExpandoObject();
+            try
+            {
+                if (!AppData.CheckAppKey(dbContext, AppKey, 2))
+                {
+                    t1.Message = ConstantData.invalidAppKey;
+                    return t1;
+                }
+                var request = CryptoJs.Decrypt(r1.request, CryptoJs.key, CryptoJs.iv);
+                var matchId = AppData.CheckGuid(request);
+                var m1 = dbContext.Match.First(x => x.MatchId == matchId);
+                if (m1.MatchStatus == 1)
+                {
+                    m1.MatchStatus = 5;
+                    dbContext.SaveChanges();
+                }
+                t1.Message = ConstantData.SuccessMessage;
+            }
+            catch (Exception ex)
+            {
+                if (ex.Message.Contains("FK"))
+                {
+                    t1.Message = "This record is already exist.";
+                }
+                else
+                {
+                    t1.Message = ex.Message;
+                }
+            }
+            return t1;
+        }
+    }
+}

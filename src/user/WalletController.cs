@@ -1,0 +1,113 @@
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
+using Newtonsoft.Json;
+using AlvoDor.Models;
+using ZalrinorUtils;
+using ZalrinorUtils.Models;
+using System;
+using System.Dynamic;
+using System.Linq;
+
+namespace AlvoDor.Controllers.user
+{
+    [Route("user/[controller]")]
+    [ApiController]
+
+
+
+    public class WalletController : ControllerBase
+    {
+        private readonly DBContext dbContext;
+        public WalletController(DBContext context)
+        {
+            dbContext = context;
+        }
+        [Route("[action]")]
+        [HttpPost]
+
+        public ExpandoObject WalletAmounts(RequestModel requestModel, [FromHeader] string AppKey)
+        {
+            dynamic dynamic = new System.Dynamic.ExpandoObject();
+            try
+            {
+
+                if (!AppData.CheckAppKey(dbContext, AppKey, 2))
+                {
+                    dynamic.Message = ConstantData.invalidAppKey;
+                    return dynamic;
+                }
+
+
+
+                string JsonData = CryptoJs.Decrypt(requestModel.request, CryptoJs.key, CryptoJs.iv);
+
+                ZalrinorUtils.Models.User model = JsonConvert.DeserializeObject<ZalrinorUtils.Models.User>(JsonData);
+
+
+                var p = (from u1 in dbContext.User
+                         where u1.UserId == model.UserId
+                         select new
+                         {
+
+                             u1.BonusAmount,
+                             u1.WinningAmount,
+                             u1.MainAmount
+
+                         }).First();
+
+                dynamic.WalletAmounts = p;
+                dynamic.Message = ConstantData.SuccessMessage;
+
+            }
+            catch (Exception Ex)
+            {
+
+
+                dynamic.Message = Ex.Message;
+            }
+
+            return dynamic;
+        }
+
+
+
+
+
+        [Route("[action]")]
+        [HttpPost]
+
+        public ExpandoObject AddAmount(Wallet requestModel, [FromHeader(Name = "AppKey")] string appKey)
+        {
+            dynamic dynamic = new System.Dynamic.ExpandoObject();
+            try
+            {
+
+                if (!AppData.CheckAppKey(dbContext, appKey, 2))
+                {
+                    dynamic.Message = ConstantData.invalidAppKey;
+                    return dynamic;
+                }
+
+                dynamic.Message = ConstantData.SuccessMessage;
+
+            }
+            catch (Exception Ex)
+            {
+                if (Ex.Message.Contains("FK"))
+                {
+                    dynamic.Message = "This record is already exist.";
+                }
+                else
+                {
+                    dynamic.Message = Ex.Message;
+                }
+
+
+
+            }
+
+            return dynamic;
+        }
+
+    }
+}
