@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using AlvoDor.Models;
 using Microsoft.AspNetCore.Mvc;
-using ZalrinorUtils.Models;
+using SongeetUtils.Models;
 
 namespace AlvoDor.Controllers.api
 {
@@ -13,8 +13,8 @@ namespace AlvoDor.Controllers.api
     [ApiController]
     public class CompanyController : ControllerBase
     {
-        private readonly ZalrinorUtils.DBContext dbContext;
-        public CompanyController(ZalrinorUtils.DBContext context)
+        private readonly SongeetUtils.DBContext dbContext;
+        public CompanyController(SongeetUtils.DBContext context)
         {
             dbContext = context;
         }
@@ -26,11 +26,11 @@ namespace AlvoDor.Controllers.api
             dynamic expando = new System.Dynamic.ExpandoObject();
             try
             {
-                ZalrinorUtils.AppData.CheckAppKey(dbContext, AppKey, 1);
+                SongeetUtils.AppData.CheckAppKey(dbContext, AppKey, 1);
                 // A zero Status or CompanyId in the request turns that filter off, so an empty
                 // model lists every company ordered by CompanyId.
                 expando.CompanyList = dbContext.Company.Where(s1 => (model.Status == 0 || s1.Status == model.Status) && (model.CompanyId == 0 || s1.CompanyId == model.CompanyId)).OrderBy(s1 => s1.CompanyId).Select(s1 => new { s1.CompanyId, s1.CompanyName, s1.ShortName, s1.CompanyAddress, s1.CityName, s1.DistrictName, s1.StateName, s1.PinCode, s1.Email, s1.MobileNo, s1.AlternateNo, s1.Website, s1.LogoPNG, s1.Logo, s1.Status }).ToList();
-                expando.Message = ZalrinorUtils.ConstantData.SuccessMessage;
+                expando.Message = SongeetUtils.ConstantData.SuccessMessage;
             }
             catch (Exception exe)
             {
@@ -48,7 +48,7 @@ namespace AlvoDor.Controllers.api
             dynamic expando = new System.Dynamic.ExpandoObject();
             try
             {
-                ZalrinorUtils.AppData.CheckAppKey(dbContext, AppKey, 1);
+                SongeetUtils.AppData.CheckAppKey(dbContext, AppKey, 1);
                 Company _model = new Company();
                 if (model.CompanyId > 0)
                 {
@@ -90,7 +90,7 @@ namespace AlvoDor.Controllers.api
                 }
 
                 dbContext.SaveChanges();
-                expando.Message = ZalrinorUtils.ConstantData.SuccessMessage;
+                expando.Message = SongeetUtils.ConstantData.SuccessMessage;
             }
             catch (Exception exe)
             {
@@ -115,13 +115,13 @@ namespace AlvoDor.Controllers.api
             dynamic expando = new System.Dynamic.ExpandoObject();
             try
             {
-                ZalrinorUtils.AppData.CheckAppKey(dbContext, AppKey, 1);
+                SongeetUtils.AppData.CheckAppKey(dbContext, AppKey, 1);
                 // An unknown CompanyId makes First throw, and that message is returned in the
                 // reply.
                 Company _model = dbContext.Company.Where(x => x.CompanyId == model.CompanyId).First();
                 dbContext.Company.Remove(_model);
                 dbContext.SaveChanges();
-                expando.Message = ZalrinorUtils.ConstantData.SuccessMessage;
+                expando.Message = SongeetUtils.ConstantData.SuccessMessage;
             }
             catch (Exception exe)
             {

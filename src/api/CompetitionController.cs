@@ -5,8 +5,8 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json;
 using AlvoDor.Models;
-using ZalrinorUtils;
-using ZalrinorUtils.Models;
+using SongeetUtils;
+using SongeetUtils.Models;
 
 namespace AlvoDor.Controllers.api
 {

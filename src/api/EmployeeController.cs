@@ -6,8 +6,8 @@ using System.Linq.Expressions;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using AlvoDor.Models;
-using ZalrinorUtils;
-using ZalrinorUtils.Models;
+using SongeetUtils;
+using SongeetUtils.Models;
 
 namespace AlvoDor.Controllers.api
 {

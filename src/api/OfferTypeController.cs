@@ -1,7 +1,7 @@
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
-using ZalrinorUtils;
-using ZalrinorUtils.Models;
+using SongeetUtils;
+using SongeetUtils.Models;
 using System;
 using System.Dynamic;
 using System.Linq;
@@ -13,7 +13,7 @@ namespace AlvoDor.Controllers.api
     public class OfferTypeController : ControllerBase
     {
         private readonly DBContext dbContext;
-        public OfferTypeController(ZalrinorUtils.DBContext context)
+        public OfferTypeController(SongeetUtils.DBContext context)
         {
             this.dbContext = context;
         }
@@ -34,7 +34,7 @@ namespace AlvoDor.Controllers.api
             {
                 // The key check runs before any data access, so a rejected key returns only its
                 // message.
-                AppData.CheckAppKey(dbContext, AppKey, (byte)ApplicationType.AllotmentDesk);
+                AppData.CheckAppKey(dbContext, AppKey, (byte)AppType.AdminApp);
                 // A Status or OfferTypeId of 0 means that field is not filtered, so a model with
                 // both at 0 lists every offer type, ordered by id.
                 var data = dbContext.OfferType.Where(s1 => (model.Status == 0 || s1.Status == model.Status) && (model.OfferTypeId == 0 || s1.OfferTypeId == model.OfferTypeId)).OrderBy(s1 => s1.OfferTypeId)
@@ -62,7 +62,7 @@ namespace AlvoDor.Controllers.api
             dynamic responce = new ExpandoObject();
             try
             {
-                AppData.CheckAppKey(dbContext, AppKey, (byte)ApplicationType.AllotmentDesk);
+                AppData.CheckAppKey(dbContext, AppKey, (byte)AppType.AdminApp);
                 var offertype = new OfferType();
                 if (model.OfferTypeId > 0)
                 {
@@ -110,7 +110,7 @@ namespace AlvoDor.Controllers.api
             dynamic responce = new ExpandoObject();
             try
             {
-                AppData.CheckAppKey(dbContext, AppKey, (byte)ApplicationType.AllotmentDesk);
+                AppData.CheckAppKey(dbContext, AppKey, (byte)AppType.AdminApp);
 
                 // First throws when the id matches no row, so nothing is removed and the error
                 // message is returned.

@@ -25,7 +25,7 @@ namespace AlvoDor.Controllers.api
             var flag = false;
             try
             {
-                AppData.CheckAppKey(dbContext, AppKey, (byte)eSecurityType.AppKey);
+                AppData.CheckAppKey(dbContext, AppKey, (byte)AppType.AdminApp);
                 var decryptData = CryptoJs.Decrypt(requestModel.request, CryptoJs.key, CryptoJs.iv);
                 var request = Newtonsoft.Json.JsonConvert.DeserializeObject<SaveQuestionModel>(decryptData);
 
@@ -100,7 +100,7 @@ namespace AlvoDor.Controllers.api
             dynamic dynamicData = new ExpandoObject();
             try
             {
-                AppData.CheckAppKey(dbContext, AppKey, (byte)eSecurityType.AppKey);
+                AppData.CheckAppKey(dbContext, AppKey, (byte)AppType.AdminApp);
                 var decryptData = CryptoJs.Decrypt(requestModel.request, CryptoJs.key, CryptoJs.iv);
                 var delete = dbContext.Question.Where(x => x.QuestionId == Convert.ToInt32(decryptData)).First();
                 dbContext.Question.Remove(delete);

@@ -25,7 +25,7 @@ namespace AlvoDor.Controllers.api
             dynamic dynamicData = new ExpandoObject();
             try
             {
-                AppData.CheckAppKey(dbContext, AppKey, (byte)eSecurityType.AppKey);
+                AppData.CheckAppKey(dbContext, AppKey, (byte)AppType.AdminApp);
                 var decryptData = CryptoJs.Decrypt(request, CryptoJs.key, CryptoJs.iv);
                 var model = Newtonsoft.Json.JsonConvert.DeserializeObject<Song>(decryptData);
 
@@ -82,7 +82,7 @@ namespace AlvoDor.Controllers.api
             dynamic dynamicData = new ExpandoObject();
             try
             {
-                AppData.CheckAppKey(dbContext, AppKey, (byte)eSecurityType.AppKey);
+                AppData.CheckAppKey(dbContext, AppKey, (byte)AppType.AdminApp);
                 var decryptData = CryptoJs.Decrypt(requestModel.request, CryptoJs.key, CryptoJs.iv);
                 var delete = dbContext.Song.Where(x => x.SongId == new Guid(decryptData)).First();
                 dbContext.Song.Remove(delete);

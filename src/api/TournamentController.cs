@@ -26,10 +26,8 @@ namespace AlvoDor.Controllers.api
                 // Inner join on CategoryId, so a tournament whose category row is missing never
                 // appears in the list.
                 var List = (
-                    from s1 in dbContext!.Tournament.Join(dbContext.Category,
-                    s1 => s1.CategoryId,
-                    l1 => l1.CategoryId,
-                    (s1, l1) => new { s1, l1 })
+                    from s1 in dbContext!.Tournament
+                    join l1 in dbContext.Category on s1.CategoryId equals l1.CategoryId
                     where (model.Status == 0 || model.Status == s1.Status)
                     && (model.TournamentId == AppData.CheckGuid(ConstantData.DefaultGuid)
                     || model.TournamentId == s1.TournamentId)

@@ -27,7 +27,7 @@ namespace AlvoDor.Controllers.user
             try
             {
                 // Any exception here skips the query, and the catch returns its text as Message.
-                AppData.CheckAppKey(dbContext,AppKey,(byte)Language_Category.Music);
+                AppData.CheckAppKey(dbContext,AppKey,(byte)AppType.UserApp);
                 // Status 1 marks active rows, for languages and categories alike.
                 var languages = dbContext.Language.Where(l => l.Status == 1);
                 var mergedData = languages.Select(l1 =>  

@@ -23,7 +23,7 @@ namespace AlvoDor.Controllers.user
 
             try
             {
-                AppData.CheckAppKey(dbContext, AppKey, (byte)Enums.RequestFrom.User);
+                AppData.CheckAppKey(dbContext, AppKey, (byte)AppType.UserApp);
                 var user = dbContext.User.Where(x => x.MobileNo == model.MobileNo);
                 if (user.Any())
                 {
@@ -65,7 +65,7 @@ namespace AlvoDor.Controllers.user
 
             try
             {
-                AppData.CheckAppKey(dbContext, AppKey, (byte)Enums.RequestFrom.User);
+                AppData.CheckAppKey(dbContext, AppKey, (byte)AppType.UserApp);
                 var otps = dbContext.OTP.First(x => x.OTPId == model.OTPId);
                 if (otps.IsActive == false)
                 {
@@ -112,7 +112,7 @@ namespace AlvoDor.Controllers.user
 
             try
             {
-                AppData.CheckAppKey(dbContext, AppKey, (byte)Enums.RequestFrom.User);
+                AppData.CheckAppKey(dbContext, AppKey, (byte)AppType.UserApp);
                 var updateUser = dbContext.User.Where(x => x.UserId == model.UserId).First();
                 updateUser.LanguageId = model.LanguageId;
                 updateUser.UpdatedDate = DateTime.Now;

@@ -26,7 +26,7 @@ namespace AlvoDor.Controllers.user
             try
             {
 
-                AppData.CheckAppKey(dbContext, AppKey, (byte)ApiUserTypeEnum.customer);
+                AppData.CheckAppKey(dbContext, AppKey, (byte)AppType.UserApp);
 
                 // Only the time of day is compared with StartTime, so any active tournament whose
                 // start time is still ahead of the current local clock is listed. A start time
@@ -72,7 +72,7 @@ namespace AlvoDor.Controllers.user
             try
             {
 
-                AppData.CheckAppKey(dbContext, AppKey, (byte)ApiUserTypeEnum.customer);
+                AppData.CheckAppKey(dbContext, AppKey, (byte)AppType.UserApp);
 
 
                 // Categories need both their own status and their language's status Active. A

@@ -2,8 +2,8 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json;
 using AlvoDor.Models;
-using ZalrinorUtils;
-using ZalrinorUtils.Models;
+using SongeetUtils;
+using SongeetUtils.Models;
 using System;
 using System.Dynamic;
 using System.Linq;
@@ -41,7 +41,7 @@ namespace AlvoDor.Controllers.user
 
                 string JsonData = CryptoJs.Decrypt(requestModel.request, CryptoJs.key, CryptoJs.iv);
 
-                ZalrinorUtils.Models.User model = JsonConvert.DeserializeObject<ZalrinorUtils.Models.User>(JsonData);
+                SongeetUtils.Models.User model = JsonConvert.DeserializeObject<SongeetUtils.Models.User>(JsonData);
 
 
                 var p = (from u1 in dbContext.User
