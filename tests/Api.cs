@@ -40,6 +40,11 @@ public static class Api
         return work(scope.ServiceProvider.GetRequiredService<DBContext>());
     }
 
+    public static int Seed(params object[] rows)
+    {
+        return Db(db => { db.AddRange(rows); return db.SaveChanges(); });
+    }
+
     public static JsonElement Post(string path, object? body, string key = AdminKey)
     {
         var request = new HttpRequestMessage(HttpMethod.Post, path) { Content = body as HttpContent ?? JsonContent.Create(body) };
@@ -65,5 +70,15 @@ public static class Api
     public static string Message(this JsonElement reply)
     {
         return reply.GetProperty("Message").GetString()!;
+    }
+
+    public static JsonElement[] List(this JsonElement reply, string name)
+    {
+        return reply.GetProperty(name).EnumerateArray().ToArray();
+    }
+
+    public static string? Text(this JsonElement reply, string name)
+    {
+        return reply.GetProperty(name).ToString();
     }
 }
