@@ -6,9 +6,9 @@ namespace AlvoDor.Tests;
 
 public class PlayerAppTests
 {
-    public static User NewUser(string mobileNo, byte status = 1)
+    public static User NewUser(string mobileNo, byte status = 1, decimal bonus = 0, decimal main = 0, decimal winning = 0)
     {
-        var user = new User { UserId = Guid.NewGuid(), UserName = "user " + mobileNo, MobileNo = mobileNo, ReferalCode = "REF" + mobileNo, JoinDate = DateTime.Now, UserStatus = status };
+        var user = new User { UserId = Guid.NewGuid(), UserName = "user " + mobileNo, MobileNo = mobileNo, ReferalCode = "REF" + mobileNo, JoinDate = DateTime.Now, UserStatus = status, BonusAmount = bonus, MainAmount = main, WinningAmount = winning };
         Seed(user);
         return user;
     }

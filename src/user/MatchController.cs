@@ -76,7 +76,7 @@ namespace AlvoDor.Controllers.user
                 var expiredMatches = dbContext.Match.Where(x => x.CreatedDateTime.AddSeconds(ConstantData.MatchSearchingMaxTime) < DateTime.Now
                                 && x.MatchStatus == 1 && x.GameId == request.GameId);
 
-                foreach (var m2 in expiredMatches)
+                foreach (var m2 in expiredMatches.ToList())
                 {
                     m2.MatchStatus = 5;
                     dbContext.SaveChanges();
@@ -322,7 +322,7 @@ namespace AlvoDor.Controllers.user
                 m2 => m2.MatchUserId,
                 (m1, m2) => new { m1, m2 }).Where(m1 => m1.m1.MatchId == matchId && m1.m2.Status == 3).Select(m1 => m1.m2);
 
-                foreach (var w2 in w1)
+                foreach (var w2 in w1.ToList())
                 {
                     w2.Status = 1;
                     w2.UpdatedDate = DateTime.Now;
