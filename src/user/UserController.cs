@@ -138,6 +138,8 @@ namespace AlvoDor.Controllers.user
 
                 Setting setting = dbContext.Setting.First();
                 var ReferToUser = ReferToUsers.First();
+                User.ReferByUserId = ReferToUser.UserId;
+                dbContext.SaveChanges();
                 if (setting.ReferToBonus > 0)
                 {
                     var wallet = new Wallet

@@ -88,6 +88,15 @@ namespace AlvoDor.Controllers.user
                     return dynamic;
                 }
 
+                var user = dbContext.User.First(x => x.UserId == requestModel.UserId);
+                requestModel.WalletId = Guid.NewGuid();
+                requestModel.WalletType = 1;
+                requestModel.CreatedDate = DateTime.Now;
+                requestModel.Status = 1;
+                dbContext.Wallet.Add(requestModel);
+                user.MainAmount += requestModel.Amount;
+                dbContext.SaveChanges();
+
                 dynamic.Message = ConstantData.SuccessMessage;
 
             }
