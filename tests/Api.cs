@@ -22,8 +22,7 @@ public static class Api
 
     static WebApplicationFactory<Program> Start()
     {
-        var server = Environment.GetEnvironmentVariable("TEST_POSTGRES") ?? "Host=localhost;Username=postgres;Password=postgres";
-        Environment.SetEnvironmentVariable("ConnectionStrings__DBContext", server + ";Database=songeet_test");
+        Environment.SetEnvironmentVariable("ConnectionStrings__DBContext", "Host=localhost;Username=postgres;Password=postgres;Database=songeet_test");
         var started = new WebApplicationFactory<Program>();
         using var scope = started.Services.CreateScope();
         var db = scope.ServiceProvider.GetRequiredService<DBContext>();
