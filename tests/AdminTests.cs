@@ -65,7 +65,8 @@ public class AdminTests
         var active = new Employee { EmployeeName = "Asha", UserId = "asha", LoginPassword = Crypto.Encrypt("first", key), EmployeeType = 1, Status = 1 };
         Seed(active, new Employee { EmployeeName = "Old", UserId = "old", LoginPassword = Crypto.Encrypt("first", key), Status = 2 });
 
-        Assert.Equal("Asha", Login("asha", "first").Reply.GetProperty("UserDetail").Text("employeeName"));
+        var signedIn = Login("asha", "first");
+        Assert.Equal(("Asha", 5), (signedIn.Reply.GetProperty("UserDetail").Text("employeeName"), signedIn.LoggedResult));
         foreach (var (userId, password, result) in new[] { ("asha", "wrong", 4), ("nobody", "first", 2), ("old", "first", 3) })
         {
             var refused = Login(userId, password);
@@ -78,6 +79,7 @@ public class AdminTests
         Assert.Equal("Success", Post("/api/Employee/ChangePassword", Change("first"), "").Message());
         Assert.Equal("Success", Login("asha", "second").Reply.Message());
         Assert.Equal("Invalid User Id or Password", Login("asha", "first").Reply.Message());
+        Assert.False(Db(db => db.LoginLog.Any(x => x.Password != null)));
     }
 
     [Fact]

@@ -47,7 +47,7 @@ public class MatchTests
 
         var opened = Join(first);
         Assert.Equal((1, 0), (opened.GetProperty("MatchStatus").GetInt32(), opened.List("JoinedUserList").Length));
-        var filled = Join(second);
+        var filled = Join(second, winning: false);
         Assert.Equal(opened.Text("MatchId"), filled.Text("MatchId"));
         Assert.Equal(2, filled.GetProperty("MatchStatus").GetInt32());
         Assert.Equal(first.UserName, filled.List("JoinedUserList").Single().Text("userName"));
@@ -59,6 +59,15 @@ public class MatchTests
 
         var expected = new[] { (first.UserId, (byte)1, 4m), (first.UserId, (byte)2, 3m), (first.UserId, (byte)3, 3m), (second.UserId, (byte)1, 10m) }.OrderBy(x => x.Item1).ToArray();
         Assert.Equal(expected, Wallets(3).Where(x => x.Item1 == first.UserId || x.Item1 == second.UserId));
+    }
+
+    [Fact]
+    public void APlayerAlreadyInTheWaitingMatchOpensAnotherOne()
+    {
+        var opened = Join(first).Text("MatchId");
+        var again = Join(first);
+        Assert.NotEqual(opened, again.Text("MatchId"));
+        Assert.Equal(1, again.GetProperty("MatchStatus").GetInt32());
     }
 
     [Fact]
@@ -99,5 +108,12 @@ public class MatchTests
         var match = Db(db => db.Match.Single(x => x.GameId == game.GameId));
         Assert.Equal(2, match.MatchStatus);
         Assert.Equal(2, Db(db => db.MatchUser.Count(x => x.MatchId == match.MatchId)));
+        var users = Db(db => db.User.Where(x => x.UserId == first.UserId || x.UserId == second.UserId).ToDictionary(x => x.UserId));
+        Assert.Equal((2m, 0m, 7m, 10m), (users[first.UserId].BonusAmount, users[first.UserId].MainAmount, users[first.UserId].WinningAmount, users[second.UserId].MainAmount));
+
+        var third = NewUser("4" + first.MobileNo, main: 20);
+        Save(third, true);
+        Save(third, true);
+        Assert.Equal(2, Db(db => db.Match.Count(x => x.GameId == game.GameId && x.MatchStatus == 1)));
     }
 }

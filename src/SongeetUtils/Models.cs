@@ -109,6 +109,8 @@ namespace SongeetUtils.Models
         public Guid MatchId { get; set; }
         public Guid UserId { get; set; }
         public DateTime EntryDateTime { get; set; }
+        public bool IsMainWallet { get; set; }
+        public bool IsWinningWallet { get; set; }
     }
 
     public class OfferType

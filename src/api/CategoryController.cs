@@ -123,7 +123,7 @@ namespace AlvoDor.Controllers.api
             {
                 // Here "FK" in the message means other rows still reference this category, so the
                 // delete is refused with an in-use message.
-                if (ex.Message.Contains("FK"))
+                if ((ex.InnerException ?? ex).Message.Contains("FK"))
                 {
                     obj.Message = "This record is in use.so can't delete.";
                 }

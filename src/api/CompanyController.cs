@@ -125,7 +125,7 @@ namespace AlvoDor.Controllers.api
             }
             catch (Exception exe)
             {
-                if (exe.Message.Contains("FK"))
+                if ((exe.InnerException ?? exe).Message.Contains("FK"))
                 {
                     expando.Message = "This record is in use.so can't delete.";
                 }

@@ -114,19 +114,25 @@ namespace AlvoDor.Controllers.api
                         g.p1.NoOfPlayers,   
                     }).First();
 
-                Decimal usedWalletAmount = gameModel.EntryAmount;
+                Decimal usedWalletAmount = gameModel.EntryAmount, walletAmount;
                 var userModel = dbContext.User.First(x => x.UserId == request.MatchUser.UserId);
                 if(userModel.BonusAmount > 0 && gameModel.BonusUsed > 0)
                 {
-                    usedWalletAmount -= userModel.BonusAmount > gameModel.BonusUsed ? gameModel.BonusUsed : userModel.BonusAmount;
+                    walletAmount = userModel.BonusAmount > gameModel.BonusUsed ? gameModel.BonusUsed : userModel.BonusAmount;
+                    usedWalletAmount -= walletAmount;
+                    userModel.BonusAmount -= walletAmount;
                 }
                 if (usedWalletAmount > 0 && request.IsMainWallet)
                 {
-                    usedWalletAmount -= usedWalletAmount > userModel.MainAmount ? userModel.MainAmount : usedWalletAmount;
+                    walletAmount = usedWalletAmount > userModel.MainAmount ? userModel.MainAmount : usedWalletAmount;
+                    usedWalletAmount -= walletAmount;
+                    userModel.MainAmount -= walletAmount;
                 }
                 if (usedWalletAmount > 0 && request.IsWinningWallet)
                 {
-                    usedWalletAmount -= usedWalletAmount > userModel.WinningAmount ? userModel.WinningAmount : usedWalletAmount;
+                    walletAmount = usedWalletAmount > userModel.WinningAmount ? userModel.WinningAmount : usedWalletAmount;
+                    usedWalletAmount -= walletAmount;
+                    userModel.WinningAmount -= walletAmount;
                 }
                 if (usedWalletAmount > 0)
                 {
@@ -137,7 +143,8 @@ namespace AlvoDor.Controllers.api
 
                 Match match = null!;
                 var matchQuery = dbContext.Match
-                    .Where(x => x.MatchStatus == 1 && x.GameId == request.Match.GameId);
+                    .Where(x => x.MatchStatus == 1 && x.GameId == request.Match.GameId
+                        && !dbContext.MatchUser.Any(mu => mu.MatchId == x.MatchId && mu.UserId == request.MatchUser.UserId));
                 if (matchQuery.Any())
                 {
                     match = matchQuery.First();
@@ -157,7 +164,7 @@ namespace AlvoDor.Controllers.api
                 dbContext.MatchUser.Add(request.MatchUser);
                 dbContext.SaveChanges();
 
-                if (dbContext.MatchUser.Where(x => x.MatchId == match.MatchId).Count() == gameModel.NoOfPlayers)
+                if (dbContext.MatchUser.Where(x => x.MatchId == match.MatchId).Count() >= gameModel.NoOfPlayers)
                 {
                     match.MatchStatus = 2;
                     dbContext.SaveChanges();

@@ -143,7 +143,6 @@ namespace AlvoDor.Controllers.api
                 loginLog.ReferrerUrl = model.LoginLog.ReferrerUrl;
                 loginLog.ClientBrowser = model.LoginLog.ClientBrowser;
                 loginLog.UserId = model.UserId;
-                loginLog.Password = Crypto.Encrypt(model.Password, Crypto.GetLoginKey());
                 loginLog.LoginTime = DateTime.Now;
                 loginLog.LastUpdatedOn = DateTime.Now;
                 loginLog.LoginResult = 1;
@@ -188,6 +187,8 @@ namespace AlvoDor.Controllers.api
                         e1.EmployeeType
                     }).First();
 
+                dbContext.LoginLog.Add(loginLog);
+                dbContext.SaveChanges();
                 returnValue.Message = ConstantData.SuccessMessage;
 
             }

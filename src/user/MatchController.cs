@@ -87,11 +87,6 @@ namespace AlvoDor.Controllers.user
 
                 var ma = dbContext.Match.Where(x => x.MatchStatus == 1 && x.GameId == request.GameId).ToList();
 
-                if (ma.Any())
-                {
-                    match_ = ma.First();
-                }
-
                 foreach (var m1 in ma)
                 {
                     if (!dbContext.MatchUser.Any(x => x.MatchId == m1.MatchId && x.UserId == request.MatchUser.UserId))
@@ -117,13 +112,15 @@ namespace AlvoDor.Controllers.user
                 }
                 request.MatchUser.MatchId = match_.MatchId;
                 request.MatchUser.EntryDateTime = DateTime.Now;
+                request.MatchUser.IsMainWallet = request.IsMainWallet;
+                request.MatchUser.IsWinningWallet = request.IsWinningWallet;
 
                 dbContext.MatchUser.Add(request.MatchUser);
                 dbContext.SaveChanges();
 
                 var matchUsers = dbContext.MatchUser.Where(x => x.MatchId == match_.MatchId);
 
-                if (matchUsers.Count() == game.NoOfPlayers)
+                if (matchUsers.Count() >= game.NoOfPlayers)
                 {
                     match_.MatchStatus = 2;
                     match_.StartDateTime = DateTime.Now.AddMilliseconds(game.WaitingTime.TotalMilliseconds);
@@ -181,7 +178,9 @@ namespace AlvoDor.Controllers.user
                         mu.u2.MainAmount,
                         mu.u2.WinningAmount,
                         mu.u1.MatchUserId,
-                        mu.u1.UserId
+                        mu.u1.UserId,
+                        mu.u1.IsMainWallet,
+                        mu.u1.IsWinningWallet
                     }).ToList();
 
                     List<Wallet> wallets = new List<Wallet>();
@@ -209,7 +208,7 @@ namespace AlvoDor.Controllers.user
                             entryAmount -= rechargeAmount;
                         }
 
-                        if (entryAmount > 0 && request.IsMainWallet)
+                        if (entryAmount > 0 && u1.IsMainWallet)
                         {
                             rechargeAmount = entryAmount > u1.MainAmount ? u1.MainAmount : entryAmount;
                             wallets.Add(new Wallet()
@@ -227,7 +226,7 @@ namespace AlvoDor.Controllers.user
                             entryAmount -= rechargeAmount;
                         }
 
-                        if (entryAmount > 0 && request.IsWinningWallet)
+                        if (entryAmount > 0 && u1.IsWinningWallet)
                         {
                             rechargeAmount = entryAmount > u1.WinningAmount ? u1.WinningAmount : entryAmount;
                             wallets.Add(new Wallet()
