@@ -28,7 +28,7 @@ public static class Api
         var db = scope.ServiceProvider.GetRequiredService<DBContext>();
         db.Database.EnsureDeleted();
         db.Database.EnsureCreated();
-        db.ApplicationKey.AddRange(new ApplicationKey { AppType = 1, AppKey = AdminKey }, new ApplicationKey { AppType = 2, AppKey = PlayerKey });
+        db.ApplicationKey.AddRange(new ApplicationKey { AppType = (byte)AppType.AdminApp, AppKey = AdminKey }, new ApplicationKey { AppType = (byte)AppType.UserApp, AppKey = PlayerKey });
         db.SaveChanges();
         return started;
     }

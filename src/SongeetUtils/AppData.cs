@@ -3,7 +3,7 @@ namespace SongeetUtils
     public static class AppData
     {
         // Throws when no ApplicationKey row holds this key for the calling app.
-        public static bool CheckAppKey(DBContext dbContext, string AppKey, byte AppType = 1)
+        public static bool CheckAppKey(DBContext dbContext, string AppKey, byte AppType = (byte)SongeetUtils.AppType.AdminApp)
         {
             if (!dbContext.ApplicationKey.Any(x => x.AppKey == AppKey && x.AppType == AppType))
             {
@@ -21,7 +21,7 @@ namespace SongeetUtils
         public static object? CheckUser(DBContext dbContext, Guid UserId, bool detail)
         {
             var user = dbContext.User.First(x => x.UserId == UserId);
-            if (user.UserStatus != 1)
+            if (user.UserStatus != (byte)Commands.DataStatus.Active)
             {
                 throw new Exception("This user is blocked !!");
             }

@@ -27,7 +27,7 @@ namespace AlvoDor.Controllers.api
             {
                 // The key check runs before any query; if it throws, the caller gets only its
                 // message and no list.
-                SongeetUtils.AppData.CheckAppKey(dbContext, AppKey, 1);
+                SongeetUtils.AppData.CheckAppKey(dbContext, AppKey, (byte)SongeetUtils.AppType.AdminApp);
                 obj.CategoryList = (from s1 in dbContext.Category
                                     join l1 in dbContext.Language on s1.LanguageId equals l1.LanguageId
                                     where (model.Status == 0 || s1.Status == model.Status)
@@ -61,7 +61,7 @@ namespace AlvoDor.Controllers.api
 
             try
             {
-                SongeetUtils.AppData.CheckAppKey(dbContext, AppKey, 1);
+                SongeetUtils.AppData.CheckAppKey(dbContext, AppKey, (byte)SongeetUtils.AppType.AdminApp);
                 SongeetUtils.Models.Category category = new SongeetUtils.Models.Category();
                 if (model.CategoryId > 0)
                 {
@@ -109,7 +109,7 @@ namespace AlvoDor.Controllers.api
             dynamic obj = new ExpandoObject();
             try
             {
-                SongeetUtils.AppData.CheckAppKey(dbContext, AppKey, 1);
+                SongeetUtils.AppData.CheckAppKey(dbContext, AppKey, (byte)SongeetUtils.AppType.AdminApp);
 
                 // First throws when the id is unknown, and that error text becomes the response
                 // message.

@@ -26,7 +26,7 @@ namespace AlvoDor.Controllers.api
             dynamic expando = new System.Dynamic.ExpandoObject();
             try
             {
-                SongeetUtils.AppData.CheckAppKey(dbContext, AppKey, 1);
+                SongeetUtils.AppData.CheckAppKey(dbContext, AppKey, (byte)SongeetUtils.AppType.AdminApp);
                 // A zero Status or CompanyId in the request turns that filter off, so an empty
                 // model lists every company ordered by CompanyId.
                 expando.CompanyList = dbContext.Company.Where(s1 => (model.Status == 0 || s1.Status == model.Status) && (model.CompanyId == 0 || s1.CompanyId == model.CompanyId)).OrderBy(s1 => s1.CompanyId).Select(s1 => new { s1.CompanyId, s1.CompanyName, s1.ShortName, s1.CompanyAddress, s1.CityName, s1.DistrictName, s1.StateName, s1.PinCode, s1.Email, s1.MobileNo, s1.AlternateNo, s1.Website, s1.LogoPNG, s1.Logo, s1.Status }).ToList();
@@ -48,7 +48,7 @@ namespace AlvoDor.Controllers.api
             dynamic expando = new System.Dynamic.ExpandoObject();
             try
             {
-                SongeetUtils.AppData.CheckAppKey(dbContext, AppKey, 1);
+                SongeetUtils.AppData.CheckAppKey(dbContext, AppKey, (byte)SongeetUtils.AppType.AdminApp);
                 Company _model = new Company();
                 if (model.CompanyId > 0)
                 {
@@ -115,7 +115,7 @@ namespace AlvoDor.Controllers.api
             dynamic expando = new System.Dynamic.ExpandoObject();
             try
             {
-                SongeetUtils.AppData.CheckAppKey(dbContext, AppKey, 1);
+                SongeetUtils.AppData.CheckAppKey(dbContext, AppKey, (byte)SongeetUtils.AppType.AdminApp);
                 // An unknown CompanyId makes First throw, and that message is returned in the
                 // reply.
                 Company _model = dbContext.Company.Where(x => x.CompanyId == model.CompanyId).First();

@@ -6,6 +6,7 @@ using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json;
 using AlvoDor.Models;
 using SongeetUtils;
+using SongeetUtils.Commands;
 using SongeetUtils.Models;
 
 namespace AlvoDor.Controllers.api
@@ -28,14 +29,14 @@ namespace AlvoDor.Controllers.api
             dynamic responseObject = new System.Dynamic.ExpandoObject();
             try
             {
-                AppData.CheckAppKey(dbContext, AppKey, 2);
+                AppData.CheckAppKey(dbContext, AppKey, (byte)AppType.UserApp);
                 string requestString = CryptoJs.Decrypt(requestModel.request, CryptoJs.key, CryptoJs.iv);
                 Game model = JsonConvert.DeserializeObject<Game>(requestString)!;
                 var dataList = dbContext.Game.Join(dbContext.Player,
                     d1 => d1.PlayerId,
                     p1 => p1.PlayerId,
                     (d1, p1) => new { d1, p1 })
-                    .Where(h => h.d1.Status == 1 && h.p1.Status == 1
+                    .Where(h => h.d1.Status == (byte)DataStatus.Active && h.p1.Status == (byte)DataStatus.Active
                         && (h.d1.PlayerId == model.PlayerId || model.PlayerId == ConstantData.DefaultGuid2))
                     .OrderBy(h => h.d1.GameNo)
                     .Select(h => new
@@ -67,11 +68,11 @@ namespace AlvoDor.Controllers.api
             dynamic responseObject = new System.Dynamic.ExpandoObject();
             try
             {
-                AppData.CheckAppKey(dbContext, AppKey, 2);
+                AppData.CheckAppKey(dbContext, AppKey, (byte)AppType.UserApp);
                 string requestString = CryptoJs.Decrypt(requestModel.request, CryptoJs.key, CryptoJs.iv);
                 Player model = JsonConvert.DeserializeObject<Player>(requestString)!;
                 var dataList = dbContext.Player
-                    .Where(d1 => d1.Status == 1)
+                    .Where(d1 => d1.Status == (byte)DataStatus.Active)
                     .OrderBy(d1 => d1.NoOfPlayers)
                     .Select(d1 => new
                     {
@@ -98,7 +99,7 @@ namespace AlvoDor.Controllers.api
             dynamic responseObject = new System.Dynamic.ExpandoObject();
             try
             {
-                AppData.CheckAppKey(dbContext, AppKey, 2);
+                AppData.CheckAppKey(dbContext, AppKey, (byte)AppType.UserApp);
                 string requestString = CryptoJs.Decrypt(requestModel.request, CryptoJs.key, CryptoJs.iv);
                 SaveMatchModel request = JsonConvert.DeserializeObject<SaveMatchModel>(requestString)!;
                 var gameModel = dbContext.Game.Join(dbContext.Player,

@@ -29,7 +29,7 @@ namespace AlvoDor.Controllers.api
 
             try
             {
-                AppData.CheckAppKey(dbContext, AppKey, 1);
+                AppData.CheckAppKey(dbContext, AppKey, (byte)AppType.AdminApp);
 
                 var result = dbContext.Employee
                     .Where(s1 => (model.Status.Equals(0) || s1.Status == model.Status)
@@ -62,7 +62,7 @@ namespace AlvoDor.Controllers.api
             dynamic returnValue = new ExpandoObject();
             try
             {
-                AppData.CheckAppKey(dbContext, AppKey, 1);
+                AppData.CheckAppKey(dbContext, AppKey, (byte)AppType.AdminApp);
 
                 Employee _model = new Employee();
                 if (model.EmployeeId > 0)
@@ -105,7 +105,7 @@ namespace AlvoDor.Controllers.api
             dynamic returnValue = new ExpandoObject();
             try
             {
-                AppData.CheckAppKey(dbContext, AppKey, 1);
+                AppData.CheckAppKey(dbContext, AppKey, (byte)AppType.AdminApp);
                 Employee _model = dbContext.Employee.Where(x => x.EmployeeId == model.EmployeeId).First();
                 dbContext.Employee.Remove(_model);
                 dbContext.SaveChanges();
@@ -136,7 +136,7 @@ namespace AlvoDor.Controllers.api
             LoginLog loginLog = new LoginLog();
             try
             {
-                AppData.CheckAppKey(dbContext, model.AppKey, 1);
+                AppData.CheckAppKey(dbContext, model.AppKey, (byte)AppType.AdminApp);
 
                 loginLog.IPAddress = model.LoginLog.IPAddress;
                 loginLog.LoginDevice = model.LoginLog.LoginDevice;
@@ -209,7 +209,7 @@ namespace AlvoDor.Controllers.api
             dynamic returnValue = new ExpandoObject();
             try
             {
-                AppData.CheckAppKey(dbContext, model.AppKey, 1);
+                AppData.CheckAppKey(dbContext, model.AppKey, (byte)AppType.AdminApp);
 
                 Employee _model = dbContext.Employee.Where(x => x.EmployeeId == model.EmployeeId).First();
 

@@ -29,7 +29,7 @@ namespace AlvoDor.Controllers.api
             {
                 // The key check runs before any query; if it throws, the catch returns only its
                 // message and no list.
-                AppData.CheckAppKey(dbContext, AppKey, (byte)1);
+                AppData.CheckAppKey(dbContext, AppKey, (byte)AppType.AdminApp);
 
                 // A zero Status or LanguageId in the model turns that filter off, so an empty
                 // model lists every language, ordered by id.
@@ -63,7 +63,7 @@ namespace AlvoDor.Controllers.api
             dynamic result = new System.Dynamic.ExpandoObject();
             try
             {
-                AppData.CheckAppKey(dbContext, AppKey, (byte)1);
+                AppData.CheckAppKey(dbContext, AppKey, (byte)AppType.AdminApp);
 
                 Language def = new Language();
                 // A LanguageId of 0 or less means create; a positive id must already exist, or
@@ -103,7 +103,7 @@ namespace AlvoDor.Controllers.api
             dynamic result = new System.Dynamic.ExpandoObject();
             try
             {
-                AppData.CheckAppKey(dbContext, AppKey, (byte)1);
+                AppData.CheckAppKey(dbContext, AppKey, (byte)AppType.AdminApp);
 
                 // First throws when no row matches, so an unknown id comes back as the exception
                 // text.

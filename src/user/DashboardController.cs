@@ -5,6 +5,7 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Rendering;
 using SongeetUtils;
+using SongeetUtils.Commands;
 using SongeetUtils.Models;
 
 namespace AlvoDor.Controllers.user
@@ -28,14 +29,13 @@ namespace AlvoDor.Controllers.user
             {
                 // Any exception here skips the query, and the catch returns its text as Message.
                 AppData.CheckAppKey(dbContext,AppKey,(byte)AppType.UserApp);
-                // Status 1 marks active rows, for languages and categories alike.
-                var languages = dbContext.Language.Where(l => l.Status == 1);
+                var languages = dbContext.Language.Where(l => l.Status == (byte)DataStatus.Active);
                 var mergedData = languages.Select(l1 =>  
                     new 
                     {
                         LanguageId = l1.LanguageId,
                         LanguageName = l1.LanguageName,
-                        CategoryList = dbContext.Category.Where(c1 => c1.Status == 1 && c1.LanguageId == l1.LanguageId).Select(c1 => new
+                        CategoryList = dbContext.Category.Where(c1 => c1.Status == (byte)DataStatus.Active && c1.LanguageId == l1.LanguageId).Select(c1 => new
                         {
                             CategoryId = c1.CategoryId,
                             CategoryName = c1.CategoryName,

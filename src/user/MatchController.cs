@@ -31,7 +31,7 @@ namespace AlvoDor.Controllers.user
             bool isCommit = false;
             try
             {
-                if (!AppData.CheckAppKey(dbContext, AppKey, 2))
+                if (!AppData.CheckAppKey(dbContext, AppKey, (byte)AppType.UserApp))
                 {
                     t1.Message = ConstantData.invalidAppKey;
                     return t1;
@@ -300,7 +300,7 @@ namespace AlvoDor.Controllers.user
             bool? isCommit = null;
             try
             {
-                if (!AppData.CheckAppKey(dbContext, AppKey, 2))
+                if (!AppData.CheckAppKey(dbContext, AppKey, (byte)AppType.UserApp))
                 {
                     t1.Message = ConstantData.invalidAppKey;
                     return t1;
@@ -377,7 +377,7 @@ namespace AlvoDor.Controllers.user
             dynamic t1 = new ExpandoObject();
             try
             {
-                if (!AppData.CheckAppKey(dbContext, AppKey, 2))
+                if (!AppData.CheckAppKey(dbContext, AppKey, (byte)AppType.UserApp))
                 {
                     t1.Message = ConstantData.invalidAppKey;
                     return t1;

@@ -1,6 +1,7 @@
 using Microsoft.AspNetCore.Mvc;
 using SongeetUtils.Models;
 using SongeetUtils;
+using SongeetUtils.Commands;
 using Microsoft.EntityFrameworkCore;
 using System.Dynamic;
 
@@ -23,7 +24,7 @@ namespace AlvoDor.Controllers.user
             dynamic res = new ExpandoObject();
             try
             {
-                AppData.CheckAppKey(dbContext, AppKey, 2);
+                AppData.CheckAppKey(dbContext, AppKey, (byte)AppType.UserApp);
                 res.UserDetail = AppData.CheckUser(dbContext,model.UserId,true);
                 res.Message = ConstantData.SuccessMessage;
             }
@@ -43,7 +44,7 @@ namespace AlvoDor.Controllers.user
             try
             {
                 User model = obj.User;
-                AppData.CheckAppKey(dbContext, AppKey, 2);
+                AppData.CheckAppKey(dbContext, AppKey, (byte)AppType.UserApp);
                 User? user = null;
                 if(model.UserId != AppData.CheckGuid(ConstantData.DefaultGuid))
                 {
@@ -59,7 +60,7 @@ namespace AlvoDor.Controllers.user
                         MobileNo = OTP.MobileNo,
                         ReferalCode = "REF"+Random.Next(10000,999999).ToString(),
                         JoinDate = DateTime.Now,
-                        UserStatus = 1
+                        UserStatus = (byte)DataStatus.Active
                     };
                 }
 
@@ -94,7 +95,7 @@ namespace AlvoDor.Controllers.user
             dynamic res = new ExpandoObject();
             try
             {
-                AppData.CheckAppKey(dbContext, AppKey, 2);
+                AppData.CheckAppKey(dbContext, AppKey, (byte)AppType.UserApp);
 
                 var user = dbContext.User.Where(x => x.UserId == model.UserId).First();
                 user.LanguageId = model.LanguageId;
@@ -120,7 +121,7 @@ namespace AlvoDor.Controllers.user
             dynamic res = new ExpandoObject();
             try
             {
-                AppData.CheckAppKey(dbContext, AppKey, 2);
+                AppData.CheckAppKey(dbContext, AppKey, (byte)AppType.UserApp);
                 var User = dbContext.User.Where(x => x.UserId == model.UserId).First();
 
                 if(User.ReferByUserId.HasValue)

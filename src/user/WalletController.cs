@@ -31,7 +31,7 @@ namespace AlvoDor.Controllers.user
             try
             {
 
-                if (!AppData.CheckAppKey(dbContext, AppKey, 2))
+                if (!AppData.CheckAppKey(dbContext, AppKey, (byte)AppType.UserApp))
                 {
                     dynamic.Message = ConstantData.invalidAppKey;
                     return dynamic;
@@ -82,7 +82,7 @@ namespace AlvoDor.Controllers.user
             try
             {
 
-                if (!AppData.CheckAppKey(dbContext, appKey, 2))
+                if (!AppData.CheckAppKey(dbContext, appKey, (byte)AppType.UserApp))
                 {
                     dynamic.Message = ConstantData.invalidAppKey;
                     return dynamic;
