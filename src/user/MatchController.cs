@@ -24,7 +24,7 @@ namespace AlvoDor.Controllers.user
 
         [Route("[action]")]
         [HttpPost]
-        public ExpandoObject SaveMatch(RequestModel r1, [FromHeader] string AppKey)
+        public ExpandoObject SaveMatch(RequestModel requestModel, [FromHeader] string AppKey)
         {
             dynamic t1 = new ExpandoObject();
             var tx = dbContext.Database.BeginTransaction();
@@ -36,8 +36,8 @@ namespace AlvoDor.Controllers.user
                     t1.Message = ConstantData.invalidAppKey;
                     return t1;
                 }
-                var request_ = CryptoJs.Decrypt(r1.request, CryptoJs.key, CryptoJs.iv);
-                var request = JsonConvert.DeserializeObject<SaveMatchModel>(request_);
+                var decryptData = CryptoJs.Decrypt(requestModel.request, CryptoJs.key, CryptoJs.iv);
+                var request = JsonConvert.DeserializeObject<SaveMatchModel>(decryptData);
 
                 var game = dbContext.Game.Join(dbContext.Player,
                     g1 => g1.PlayerId,
@@ -53,18 +53,18 @@ namespace AlvoDor.Controllers.user
 
                 decimal rechargeAmount = game.EntryAmount;
 
-                var uf1 = dbContext.User.First(x => x.UserId == request.MatchUser.UserId);
-                if (uf1.BonusAmount > 0 && game.BonusUsed > 0)
+                var user = dbContext.User.First(x => x.UserId == request.MatchUser.UserId);
+                if (user.BonusAmount > 0 && game.BonusUsed > 0)
                 {
-                    rechargeAmount -= uf1.BonusAmount > game.BonusUsed ? game.BonusUsed : uf1.BonusAmount;
+                    rechargeAmount -= user.BonusAmount > game.BonusUsed ? game.BonusUsed : user.BonusAmount;
                 }
                 if (rechargeAmount > 0 && request.IsMainWallet)
                 {
-                    rechargeAmount -= rechargeAmount > uf1.MainAmount ? uf1.MainAmount : rechargeAmount;
+                    rechargeAmount -= rechargeAmount > user.MainAmount ? user.MainAmount : rechargeAmount;
                 }
                 if (rechargeAmount > 0 && request.IsWinningWallet)
                 {
-                    rechargeAmount -= rechargeAmount > uf1.WinningAmount ? uf1.WinningAmount : rechargeAmount;
+                    rechargeAmount -= rechargeAmount > user.WinningAmount ? user.WinningAmount : rechargeAmount;
                 }
 
                 if (rechargeAmount != 0)
@@ -76,22 +76,22 @@ namespace AlvoDor.Controllers.user
                 var expiredMatches = dbContext.Match.Where(x => x.CreatedDateTime.AddSeconds(ConstantData.MatchSearchingMaxTime) < DateTime.Now
                                 && x.MatchStatus == 1 && x.GameId == request.GameId);
 
-                foreach (var m2 in expiredMatches.ToList())
+                foreach (var expiredMatch in expiredMatches.ToList())
                 {
-                    m2.MatchStatus = 5;
+                    expiredMatch.MatchStatus = 5;
                     dbContext.SaveChanges();
                 }
 
 
                 Match match_ = null;
 
-                var ma = dbContext.Match.Where(x => x.MatchStatus == 1 && x.GameId == request.GameId).ToList();
+                var waitingMatches = dbContext.Match.Where(x => x.MatchStatus == 1 && x.GameId == request.GameId).ToList();
 
-                foreach (var m1 in ma)
+                foreach (var waitingMatch in waitingMatches)
                 {
-                    if (!dbContext.MatchUser.Any(x => x.MatchId == m1.MatchId && x.UserId == request.MatchUser.UserId))
+                    if (!dbContext.MatchUser.Any(x => x.MatchId == waitingMatch.MatchId && x.UserId == request.MatchUser.UserId))
                     {
-                        match_ = m1;
+                        match_ = waitingMatch;
                         break;
                     }
                 }
@@ -127,31 +127,31 @@ namespace AlvoDor.Controllers.user
 
                     dbContext.SaveChanges();
 
-                    var s1 = dbContext.Question.Join(dbContext.Song,
+                    var categoryQuestions = dbContext.Question.Join(dbContext.Song,
                         p1 => p1.SongId,
                         s1 => s1.SongId,
                         (p1, s1) => new { p1, s1 }).Where(qs => qs.s1.CategoryId == request.CategoryId).Select(qs => qs.p1);
 
                     List<int> questionList;
-                    if (s1.Count() > game.NoOfQuestions)
+                    if (categoryQuestions.Count() > game.NoOfQuestions)
                     {
-                        var x1 = dbContext.Question.Join(dbContext.Song,
+                        var questions = dbContext.Question.Join(dbContext.Song,
                                     p1 => p1.SongId,
                                     s1 => s1.SongId,
                                     (p1, s1) => new { p1, s1 }).Where(qs => qs.s1.CategoryId == request.CategoryId).Select(qs => qs.p1)
                                     .OrderBy(x => Guid.NewGuid()).Take(game.NoOfQuestions);
 
-                        questionList = x1.Select(x => x.QuestionId).ToList();
+                        questionList = questions.Select(x => x.QuestionId).ToList();
                     }
                     else
                     {
-                        var x1 = dbContext.Question.Join(dbContext.Song,
+                        var questions = dbContext.Question.Join(dbContext.Song,
                                     p1 => p1.SongId,
                                     s1 => s1.SongId,
                                     (p1, s1) => new { p1, s1 }).Where(qs => qs.s1.CategoryId == request.CategoryId).Select(qs => qs.p1)
                                     .OrderBy(x => Guid.NewGuid());
 
-                        questionList = x1.Select(x => x.QuestionId).ToList();
+                        questionList = questions.Select(x => x.QuestionId).ToList();
 
                     }
 
@@ -169,7 +169,7 @@ namespace AlvoDor.Controllers.user
                     dbContext.MatchQuestion.AddRange(matchQuestions);
                     dbContext.SaveChanges();
 
-                    var w1 = dbContext.MatchUser.Join(dbContext.User,
+                    var players = dbContext.MatchUser.Join(dbContext.User,
                     u1 => u1.UserId,
                     u2 => u2.UserId,
                     (u1, u2) => new { u1, u2 }).Where(mu => mu.u1.MatchId == match_.MatchId).Select(mu => new
@@ -185,7 +185,7 @@ namespace AlvoDor.Controllers.user
 
                     List<Wallet> wallets = new List<Wallet>();
 
-                    w1.ForEach(u1 =>
+                    players.ForEach(u1 =>
                     {
                         var entryAmount = game.EntryAmount;
                         decimal rechargeAmount = 0;
@@ -293,7 +293,7 @@ namespace AlvoDor.Controllers.user
 
         [Route("[action]")]
         [HttpPost]
-        public ExpandoObject StartMatch(RequestModel r1, [FromHeader] string AppKey)
+        public ExpandoObject StartMatch(RequestModel requestModel, [FromHeader] string AppKey)
         {
             dynamic t1 = new ExpandoObject();
             IDbContextTransaction? tx = null;
@@ -305,10 +305,10 @@ namespace AlvoDor.Controllers.user
                     t1.Message = ConstantData.invalidAppKey;
                     return t1;
                 }
-                var request = CryptoJs.Decrypt(r1.request, CryptoJs.key, CryptoJs.iv);
+                var request = CryptoJs.Decrypt(requestModel.request, CryptoJs.key, CryptoJs.iv);
                 var matchId = AppData.CheckGuid(request);
-                var m1 = dbContext.Match.First(x => x.MatchId == matchId);
-                if (m1.MatchStatus != 2)
+                var match = dbContext.Match.First(x => x.MatchId == matchId);
+                if (match.MatchStatus != 2)
                 {
                     t1.Message = "Invalid Details !!";
                     return t1;
@@ -316,30 +316,30 @@ namespace AlvoDor.Controllers.user
                 tx = dbContext.Database.BeginTransaction();
                 isCommit = false;
 
-                var w1 = dbContext.MatchUser.Join(dbContext.Wallet,
+                var pendingWallets = dbContext.MatchUser.Join(dbContext.Wallet,
                 m1 => m1.MatchUserId,
                 m2 => m2.MatchUserId,
                 (m1, m2) => new { m1, m2 }).Where(m1 => m1.m1.MatchId == matchId && m1.m2.Status == 3).Select(m1 => m1.m2);
 
-                foreach (var w2 in w1.ToList())
+                foreach (var wallet in pendingWallets.ToList())
                 {
-                    w2.Status = 1;
-                    w2.UpdatedDate = DateTime.Now;
+                    wallet.Status = 1;
+                    wallet.UpdatedDate = DateTime.Now;
                     dbContext.SaveChanges();
 
-                    var wu1 = dbContext.User.First(x => x.UserId == w2.UserId);
+                    var walletUser = dbContext.User.First(x => x.UserId == wallet.UserId);
 
-                    if (w2.WalletType == 1)
+                    if (wallet.WalletType == 1)
                     {
-                        wu1.MainAmount -= w2.Amount;
+                        walletUser.MainAmount -= wallet.Amount;
                     }
-                    else if (w2.WalletType == 2)
+                    else if (wallet.WalletType == 2)
                     {
-                        wu1.BonusAmount -= w2.Amount;
+                        walletUser.BonusAmount -= wallet.Amount;
                     }
-                    else if (w2.WalletType == 3)
+                    else if (wallet.WalletType == 3)
                     {
-                        wu1.WinningAmount -= w2.Amount;
+                        walletUser.WinningAmount -= wallet.Amount;
                     }
 
                     dbContext.SaveChanges();
@@ -372,7 +372,7 @@ namespace AlvoDor.Controllers.user
 
         [Route("[action]")]
         [HttpPost]
-        public ExpandoObject LeaveMatch(RequestModel r1, [FromHeader] string AppKey)
+        public ExpandoObject LeaveMatch(RequestModel requestModel, [FromHeader] string AppKey)
         {
             dynamic t1 = new ExpandoObject();
             try
@@ -382,12 +382,12 @@ namespace AlvoDor.Controllers.user
                     t1.Message = ConstantData.invalidAppKey;
                     return t1;
                 }
-                var request = CryptoJs.Decrypt(r1.request, CryptoJs.key, CryptoJs.iv);
+                var request = CryptoJs.Decrypt(requestModel.request, CryptoJs.key, CryptoJs.iv);
                 var matchId = AppData.CheckGuid(request);
-                var m1 = dbContext.Match.First(x => x.MatchId == matchId);
-                if (m1.MatchStatus == 1)
+                var match = dbContext.Match.First(x => x.MatchId == matchId);
+                if (match.MatchStatus == 1)
                 {
-                    m1.MatchStatus = 5;
+                    match.MatchStatus = 5;
                     dbContext.SaveChanges();
                 }
                 t1.Message = ConstantData.SuccessMessage;
