@@ -26,21 +26,21 @@ namespace AlvoDor.Controllers.api
         [Route("GameList")]
         public System.Dynamic.ExpandoObject GameList(RequestModel requestModel, [FromHeader(Name = "AppKey")] string AppKey)
         {
-            dynamic x = new System.Dynamic.ExpandoObject();
+            dynamic retResult = new System.Dynamic.ExpandoObject();
             try
             {
                 AppData.CheckAppKey(dbContext, AppKey);
                 var decryptData = CryptoJs.Decrypt(requestModel.request, CryptoJs.key, CryptoJs.iv);
                 var game = JsonConvert.DeserializeObject<Game>(decryptData);
                 var games = dbContext.Game.Join(dbContext.Player, d1 => d1.PlayerId, p1 => p1.PlayerId, (d1, p1) => new { d1, p1 }).OrderBy(h=>h.d1.GameNo).Select(h2 => new { h2.d1.GameId, h2.p1.NoOfPlayers, h2.p1.NoOfWinner, h2.d1.PlayerId, h2.d1.GameName, h2.d1.GameNo, h2.d1.WaitingTime, h2.d1.NoOfQuestions, h2.d1.EntryAmount, h2.d1.BonusUsed, h2.d1.PriceAmount, h2.d1.Status }).ToList();
-                x.GameList = games;
-                x.Message = ConstantData.SuccessMessage;
+                retResult.GameList = games;
+                retResult.Message = ConstantData.SuccessMessage;
             }
             catch (Exception ex)
             {
-                x.Message = ex.Message;
+                retResult.Message = ex.Message;
             }
-            return x;
+            return retResult;
 
         }
         [HttpPost]
@@ -60,8 +60,7 @@ namespace AlvoDor.Controllers.api
                 }
                 else { 
                     game = new Game();
-                    var OldId = Guid.NewGuid();
-                    game.GameId = OldId;
+                    game.GameId = Guid.NewGuid();
                 }
                 game.BonusUsed = requsetModel.BonusUsed;
                 game.EntryAmount = requsetModel.EntryAmount;

@@ -33,7 +33,7 @@ namespace AlvoDor.Controllers.api
 
                 // A zero Status or LanguageId in the model turns that filter off, so an empty
                 // model lists every language, ordered by id.
-                List<object> List = dbContext.Language
+                List<object> languageList = dbContext.Language
                         .Where(s1 =>
                             (model.Status == 0 || s1.Status == model.Status) &&
                             (model.LanguageId == 0 || s1.LanguageId== model.LanguageId)
@@ -46,7 +46,7 @@ namespace AlvoDor.Controllers.api
                             s1.Status
                         })
                         .ToList<object>();
-                result.LanguageList = List;
+                result.LanguageList = languageList;
                 result.Message = ConstantData.SuccessMessage;
             }
             catch (Exception ex)
@@ -65,20 +65,20 @@ namespace AlvoDor.Controllers.api
             {
                 AppData.CheckAppKey(dbContext, AppKey, (byte)AppType.AdminApp);
 
-                Language def = new Language();
+                Language language = new Language();
                 // A LanguageId of 0 or less means create; a positive id must already exist, or
                 // First throws and the error text comes back as the message.
                 if (model.LanguageId > 0)
                 {
-                    def = dbContext.Language.Where(x => x.LanguageId == model.LanguageId).First();
+                    language = dbContext.Language.Where(x => x.LanguageId == model.LanguageId).First();
                 }
-                def.LanguageName = model.LanguageName;
-                def.Status = model.Status;
+                language.LanguageName = model.LanguageName;
+                language.Status = model.Status;
                 // Only a new entity is added; a loaded one is already tracked, so SaveChanges
                 // writes its changed fields.
-                if (def.LanguageId == 0)
+                if (language.LanguageId == 0)
                 {
-                    dbContext.Language.Add(def);
+                    dbContext.Language.Add(language);
                 }
 
                 dbContext.SaveChanges();
@@ -107,9 +107,9 @@ namespace AlvoDor.Controllers.api
 
                 // First throws when no row matches, so an unknown id comes back as the exception
                 // text.
-                Language def = dbContext.Language.First(x => x.LanguageId == model.LanguageId);
+                Language language = dbContext.Language.First(x => x.LanguageId == model.LanguageId);
 
-                dbContext.Language.Remove(def);
+                dbContext.Language.Remove(language);
                 dbContext.SaveChanges();
                 result.Message = ConstantData.SuccessMessage;
             }

@@ -25,7 +25,7 @@ namespace AlvoDor.Controllers.api
                 AppData.CheckAppKey(dbContext!, AppKey, (byte)AppType.UserApp);
                 // Inner join on CategoryId, so a tournament whose category row is missing never
                 // appears in the list.
-                var List = (
+                var tournamentList = (
                     from s1 in dbContext!.Tournament
                     join l1 in dbContext.Category on s1.CategoryId equals l1.CategoryId
                     where (model.Status == 0 || model.Status == s1.Status)
@@ -46,7 +46,7 @@ namespace AlvoDor.Controllers.api
                         Status = s1.Status
                     }
                     ).ToList();
-                response.TournamentList = List;
+                response.TournamentList = tournamentList;
                 response.Message = ConstantData.SuccessMessage;
             }
             catch (Exception ex)

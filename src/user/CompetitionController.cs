@@ -26,17 +26,17 @@ namespace AlvoDor.Controllers.user
                 // Runs before decryption, so a rejected key never reaches the request body. Any
                 // exception is caught below.
                 AppData.CheckAppKey(dbContext, AppKey, (byte)AppType.UserApp);
-                string tDecrypt = CryptoJs.Decrypt(requestModel.request, CryptoJs.key, CryptoJs.iv);
-                var model = JsonConvert.DeserializeObject<Game>(tDecrypt);
+                string decryptData = CryptoJs.Decrypt(requestModel.request, CryptoJs.key, CryptoJs.iv);
+                var model = JsonConvert.DeserializeObject<Game>(decryptData);
                 // Inner join with Player, so a game is listed only when both it and its player
                 // tier are active. A PlayerId of ConstantData.DefaultGuid2 returns games of every
                 // tier.
-                var status = dbContext.Game.Join(dbContext.Player,
+                var gameList = dbContext.Game.Join(dbContext.Player,
                     d1 => d1.PlayerId,
                     p1 => p1.PlayerId,
                     (d1, p1) => new { d1, p1 }).Where(h => h.d1.Status == (byte)DataStatus.Active && h.p1.Status == (byte)DataStatus.Active && (h.d1.PlayerId == model.PlayerId || model.PlayerId == ConstantData.DefaultGuid2)).OrderBy(h => h.d1.GameNo).Select(d1 => new {
                         d1.d1.GameId, d1.d1.PlayerId, d1.d1.GameName, d1.d1.GameNo, d1.d1.WaitingTime, d1.d1.NoOfQuestions, d1.d1.EntryAmount, d1.d1.BonusUsed, d1.d1.PriceAmount }).ToList();
-                response.GameList = status;
+                response.GameList = gameList;
                 response.Message = ConstantData.SuccessMessage;
             }
             catch (Exception ex)
@@ -56,8 +56,8 @@ namespace AlvoDor.Controllers.user
             {
                 AppData.CheckAppKey(dbContext, AppKey, (byte)AppType.UserApp);
                 // Sorted by NoOfPlayers ascending, so tiers come out smallest first.
-                var status = dbContext.Player.Where(d1 => d1.Status == (byte)DataStatus.Active).OrderBy(d1 => d1.NoOfPlayers).Select(d1 => new { d1.PlayerId, d1.NoOfPlayers,d1.NoOfWinner, d1.Status }).ToList();
-                response.PlayerList = status;
+                var playerList = dbContext.Player.Where(d1 => d1.Status == (byte)DataStatus.Active).OrderBy(d1 => d1.NoOfPlayers).Select(d1 => new { d1.PlayerId, d1.NoOfPlayers,d1.NoOfWinner, d1.Status }).ToList();
+                response.PlayerList = playerList;
                 response.Message = ConstantData.SuccessMessage;
             }
             catch (Exception ex)

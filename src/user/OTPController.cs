@@ -59,7 +59,7 @@ namespace AlvoDor.Controllers.user
 
         [Route("OTPVerification")]
         [HttpPost]
-        public ExpandoObject OTPVerfication(OTP model, [FromHeader] string AppKey)
+        public ExpandoObject OTPVerification(OTP model, [FromHeader] string AppKey)
         {
             dynamic reponseObj = new ExpandoObject();
 

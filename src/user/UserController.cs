@@ -52,13 +52,13 @@ namespace AlvoDor.Controllers.user
                 }
                 else
                 {
-                    var Random = new Random();
-                    OTP OTP = dbContext.OTP.Where(x => x.OTPId == obj.OTPId).First();
+                    var random = new Random();
+                    OTP otp = dbContext.OTP.Where(x => x.OTPId == obj.OTPId).First();
                     user = new User
                     {
                         UserId = Guid.NewGuid(),
-                        MobileNo = OTP.MobileNo,
-                        ReferalCode = "REF"+Random.Next(10000,999999).ToString(),
+                        MobileNo = otp.MobileNo,
+                        ReferalCode = "REF"+random.Next(10000,999999).ToString(),
                         JoinDate = DateTime.Now,
                         UserStatus = (byte)DataStatus.Active
                     };
@@ -122,16 +122,16 @@ namespace AlvoDor.Controllers.user
             try
             {
                 AppData.CheckAppKey(dbContext, AppKey, (byte)AppType.UserApp);
-                var User = dbContext.User.Where(x => x.UserId == model.UserId).First();
+                var user = dbContext.User.Where(x => x.UserId == model.UserId).First();
 
-                if(User.ReferByUserId.HasValue)
+                if(user.ReferByUserId.HasValue)
                 {
                     throw new Exception("Referal is already applied.");
                 }
 
-                AppData.CheckUser(dbContext,User.UserId, false);
+                AppData.CheckUser(dbContext,user.UserId, false);
 
-                var ReferToUsers = dbContext.User.Where(x => x.ReferalCode == model.ReferalCode && x.UserId != User.UserId);
+                var ReferToUsers = dbContext.User.Where(x => x.ReferalCode == model.ReferalCode && x.UserId != user.UserId);
                 if (!ReferToUsers.Any())
                 {
                     throw new Exception("Invalid Referal Code!!");
@@ -139,7 +139,7 @@ namespace AlvoDor.Controllers.user
 
                 Setting setting = dbContext.Setting.First();
                 var ReferToUser = ReferToUsers.First();
-                User.ReferByUserId = ReferToUser.UserId;
+                user.ReferByUserId = ReferToUser.UserId;
                 dbContext.SaveChanges();
                 if (setting.ReferToBonus > 0)
                 {
@@ -151,7 +151,7 @@ namespace AlvoDor.Controllers.user
                         WalletType = 2,
                         PaymentType = 1,
                         ReferByUserId = ReferToUser.UserId,
-                        UserId = User.UserId,
+                        UserId = user.UserId,
                         CreatedDate = DateTime.Now,
                         Status =1
                     };
@@ -160,7 +160,7 @@ namespace AlvoDor.Controllers.user
                     dbContext.SaveChanges();
 
 
-                    User.BonusAmount = dbContext.Wallet.Where(x => x.UserId == User.UserId && x.WalletType == wallet.WalletType).Sum(x => x.Amount);
+                    user.BonusAmount = dbContext.Wallet.Where(x => x.UserId == user.UserId && x.WalletType == wallet.WalletType).Sum(x => x.Amount);
                     dbContext.SaveChanges();
                 }
 

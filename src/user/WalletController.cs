@@ -27,24 +27,24 @@ namespace AlvoDor.Controllers.user
 
         public ExpandoObject WalletAmounts(RequestModel requestModel, [FromHeader] string AppKey)
         {
-            dynamic dynamic = new System.Dynamic.ExpandoObject();
+            dynamic response = new System.Dynamic.ExpandoObject();
             try
             {
 
                 if (!AppData.CheckAppKey(dbContext, AppKey, (byte)AppType.UserApp))
                 {
-                    dynamic.Message = ConstantData.invalidAppKey;
-                    return dynamic;
+                    response.Message = ConstantData.invalidAppKey;
+                    return response;
                 }
 
 
 
-                string JsonData = CryptoJs.Decrypt(requestModel.request, CryptoJs.key, CryptoJs.iv);
+                string decryptData = CryptoJs.Decrypt(requestModel.request, CryptoJs.key, CryptoJs.iv);
 
-                SongeetUtils.Models.User model = JsonConvert.DeserializeObject<SongeetUtils.Models.User>(JsonData);
+                SongeetUtils.Models.User model = JsonConvert.DeserializeObject<SongeetUtils.Models.User>(decryptData);
 
 
-                var p = (from u1 in dbContext.User
+                var walletAmounts = (from u1 in dbContext.User
                          where u1.UserId == model.UserId
                          select new
                          {
@@ -55,18 +55,18 @@ namespace AlvoDor.Controllers.user
 
                          }).First();
 
-                dynamic.WalletAmounts = p;
-                dynamic.Message = ConstantData.SuccessMessage;
+                response.WalletAmounts = walletAmounts;
+                response.Message = ConstantData.SuccessMessage;
 
             }
             catch (Exception Ex)
             {
 
 
-                dynamic.Message = Ex.Message;
+                response.Message = Ex.Message;
             }
 
-            return dynamic;
+            return response;
         }
 
 
@@ -78,14 +78,14 @@ namespace AlvoDor.Controllers.user
 
         public ExpandoObject AddAmount(Wallet requestModel, [FromHeader(Name = "AppKey")] string appKey)
         {
-            dynamic dynamic = new System.Dynamic.ExpandoObject();
+            dynamic response = new System.Dynamic.ExpandoObject();
             try
             {
 
                 if (!AppData.CheckAppKey(dbContext, appKey, (byte)AppType.UserApp))
                 {
-                    dynamic.Message = ConstantData.invalidAppKey;
-                    return dynamic;
+                    response.Message = ConstantData.invalidAppKey;
+                    return response;
                 }
 
                 var user = dbContext.User.First(x => x.UserId == requestModel.UserId);
@@ -97,25 +97,25 @@ namespace AlvoDor.Controllers.user
                 user.MainAmount += requestModel.Amount;
                 dbContext.SaveChanges();
 
-                dynamic.Message = ConstantData.SuccessMessage;
+                response.Message = ConstantData.SuccessMessage;
 
             }
             catch (Exception Ex)
             {
                 if (Ex.Message.Contains("FK"))
                 {
-                    dynamic.Message = "This record is already exist.";
+                    response.Message = "This record is already exist.";
                 }
                 else
                 {
-                    dynamic.Message = Ex.Message;
+                    response.Message = Ex.Message;
                 }
 
 
 
             }
 
-            return dynamic;
+            return response;
         }
 
     }
