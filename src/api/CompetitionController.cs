@@ -160,7 +160,7 @@ namespace AlvoDor.Controllers.api
                     dbContext.Match.Add(match);
                     dbContext.SaveChanges();
                 }
-                request.MatchUser.MatchId = match!.MatchId;
+                request.MatchUser.MatchId = match.MatchId;
                 request.MatchUser.EntryDateTime = DateTime.Now;
                 dbContext.MatchUser.Add(request.MatchUser);
                 dbContext.SaveChanges();

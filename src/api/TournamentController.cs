@@ -10,7 +10,7 @@ namespace AlvoDor.Controllers.api
     [ApiController]
     public class TournamentController : ControllerBase
     {
-        private readonly DBContext? dbContext;
+        private readonly DBContext dbContext;
         public TournamentController(DBContext context)
         {
             dbContext = context;
@@ -22,11 +22,11 @@ namespace AlvoDor.Controllers.api
             dynamic response = new ExpandoObject();
             try
             {
-                AppData.CheckAppKey(dbContext!, AppKey, (byte)AppType.UserApp);
+                AppData.CheckAppKey(dbContext, AppKey, (byte)AppType.UserApp);
                 // Inner join on CategoryId, so a tournament whose category row is missing never
                 // appears in the list.
                 var tournamentList = (
-                    from s1 in dbContext!.Tournament
+                    from s1 in dbContext.Tournament
                     join l1 in dbContext.Category on s1.CategoryId equals l1.CategoryId
                     where (model.Status == 0 || model.Status == s1.Status)
                     && (model.TournamentId == AppData.CheckGuid(ConstantData.DefaultGuid)
@@ -62,12 +62,12 @@ namespace AlvoDor.Controllers.api
             dynamic response = new ExpandoObject();
             try
             {
-                AppData.CheckAppKey(dbContext!, AppKey, (byte)AppType.AdminApp);
+                AppData.CheckAppKey(dbContext, AppKey, (byte)AppType.AdminApp);
                 Tournament row = null!;
                 // A default-guid TournamentId means insert; any other id must already exist, or
                 // First throws and the message of that exception is returned.
                 if (model.TournamentId != AppData.CheckGuid(ConstantData.DefaultGuid))
-                    row = dbContext!.Tournament.Where(x =>
+                    row = dbContext.Tournament.Where(x =>
                     x.TournamentId == model.TournamentId).First();
                 else
                 {
@@ -89,8 +89,8 @@ namespace AlvoDor.Controllers.api
                 // Only new rows are added; an edited row is already tracked by the context from
                 // the query, so SaveChanges alone updates it.
                 if (model.TournamentId == AppData.CheckGuid(ConstantData.DefaultGuid))
-                    dbContext!.Tournament.Add(row);
-                dbContext!.SaveChanges();
+                    dbContext.Tournament.Add(row);
+                dbContext.SaveChanges();
                 response.Message = ConstantData.SuccessMessage;
             }
             catch (Exception ex)
@@ -111,13 +111,13 @@ namespace AlvoDor.Controllers.api
             dynamic response = new ExpandoObject();
             try
             {
-                AppData.CheckAppKey(dbContext!, AppKey, (byte)AppType.AdminApp);
+                AppData.CheckAppKey(dbContext, AppKey, (byte)AppType.AdminApp);
                 // First throws when no tournament has this id, and the caller gets that exception
                 // message instead of success.
-                var row = dbContext!.Tournament.Where(x =>
+                var row = dbContext.Tournament.Where(x =>
                   x.TournamentId == model.TournamentId).First();
-                dbContext!.Tournament.Remove(row);
-                dbContext!.SaveChanges();
+                dbContext.Tournament.Remove(row);
+                dbContext.SaveChanges();
                 response.Message = ConstantData.SuccessMessage;
             }
             catch (Exception ex)
