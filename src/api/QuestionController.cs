@@ -1,5 +1,4 @@
 using Microsoft.AspNetCore.Mvc;
-using Microsoft.AspNetCore.SignalR;
 using AlvoDor.Models;
 using SongeetUtils;
 using System.Dynamic;

@@ -3,7 +3,6 @@ using System.Dynamic;
 using System.Linq;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
-using Microsoft.AspNetCore.Mvc.Rendering;
 using SongeetUtils;
 using SongeetUtils.Commands;
 using SongeetUtils.Models;

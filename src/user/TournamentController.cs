@@ -2,7 +2,6 @@ using SongeetUtils;
 using SongeetUtils.Commands;
 using SongeetUtils.Models;
 using Microsoft.AspNetCore.Mvc;
-using System.Security.Cryptography.X509Certificates;
 
 namespace AlvoDor.Controllers.user 
 {
