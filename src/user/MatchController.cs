@@ -50,23 +50,23 @@ namespace AlvoDor.Controllers.user
                         gp.g1.NoOfQuestions
                     }).First();
 
-                decimal rechargeAmount = game.EntryAmount;
+                decimal remainingAmount = game.EntryAmount;
 
                 var user = dbContext.User.First(x => x.UserId == request.MatchUser.UserId);
                 if (user.BonusAmount > 0 && game.BonusUsed > 0)
                 {
-                    rechargeAmount -= user.BonusAmount > game.BonusUsed ? game.BonusUsed : user.BonusAmount;
+                    remainingAmount -= user.BonusAmount > game.BonusUsed ? game.BonusUsed : user.BonusAmount;
                 }
-                if (rechargeAmount > 0 && request.IsMainWallet)
+                if (remainingAmount > 0 && request.IsMainWallet)
                 {
-                    rechargeAmount -= rechargeAmount > user.MainAmount ? user.MainAmount : rechargeAmount;
+                    remainingAmount -= remainingAmount > user.MainAmount ? user.MainAmount : remainingAmount;
                 }
-                if (rechargeAmount > 0 && request.IsWinningWallet)
+                if (remainingAmount > 0 && request.IsWinningWallet)
                 {
-                    rechargeAmount -= rechargeAmount > user.WinningAmount ? user.WinningAmount : rechargeAmount;
+                    remainingAmount -= remainingAmount > user.WinningAmount ? user.WinningAmount : remainingAmount;
                 }
 
-                if (rechargeAmount != 0)
+                if (remainingAmount != 0)
                 {
                     t1.Message = "Insufficient balance !!";
                     return t1;
